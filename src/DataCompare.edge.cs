@@ -1,5 +1,4 @@
 using System;
-using Kingdee.BOS.Authentication;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Log;
 using Kingdee.BOS.Mobile.PlugIn;

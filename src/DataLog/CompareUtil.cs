@@ -1,4 +1,3 @@
-using Kingdee.BOS.Authentication;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Core.Metadata.EntityElement;
 using Kingdee.BOS.Core.Util;

@@ -2,26 +2,21 @@ using System;
 using Kingdee.BOS;
 using Kingdee.BOS.Apm.App.Core.BackUpData;
 using Kingdee.BOS.App;
-using Kingdee.BOS.App.Data;
-using Kingdee.BOS.BusinessEntity.BusinessFlow.ConvertService;
 using Kingdee.BOS.Core.Bill.PlugIn;
 using Kingdee.BOS.Core.CommonFilter.PlugIn;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.Core.DynamicForm.PlugIn;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.ControlModel;
-using Kingdee.BOS.Core.DynamicForm.PlugIn.List;
 using Kingdee.BOS.Core.Metadata;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.App.Core;
 using Kingdee.BOS.Core;
-using Kingdee.BOS.Core.DynamicForm.Operation;
 using Kingdee.BOS.Core.Util;
 using Kingdee.BOS.JSON;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Util;
-using Kingdee.BOS.Apm.DataChange.ConvertDataChangeService;
 
 namespace Kingdee.BOS.Apm.Business.DataLog
 {

@@ -1,20 +1,16 @@
 using System;
 using System.Collections.Generic;
 using Kingdee.BOS.App;
-using Kingdee.BOS.BusinessEntity.BusinessFlow.ConvertService;
 using Kingdee.BOS.Util;
 using Kingdee.BOS.Core.DynamicForm;
 using Kingdee.BOS.ServiceHelper.Excel;
 using Kingdee.BOS.Core.DynamicForm.PlugIn.Args;
 using Kingdee.BOS.Core.List.PlugIn;
-using Kingdee.BOS.Core.SqlBuilder;
 using Kingdee.BOS.Resource;
 using Kingdee.BOS.Orm.DataEntity;
 using Kingdee.BOS.ServiceHelper;
 using Kingdee.BOS.Core.Metadata.FormElement;
 using Kingdee.BOS.Core.List;
-using Kingdee.BOS.DataMonitor.WsPublic;
-using Kingdee.BOS.KDThread;
 
 namespace Kingdee.BOS.Apm.Business.DataLog
 {
