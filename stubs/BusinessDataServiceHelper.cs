@@ -177,7 +177,9 @@ namespace Kingdee.BOS.ServiceHelper
             }
             var exists = DBServiceHelper.ExecuteScalar<long>(null, string.Format("SELECT COUNT(1) FROM {0} WHERE {1} = @PK", entity.TableName, pkColumn), 0,
                 new SqlParam("@PK", KDDbType.String, pk)) > 0;
-            var names = columns.Keys.ToList();
+            var stored = DBServiceHelper.ExecuteDataSet(null, string.Format("SELECT name FROM pragma_table_info('{0}')", entity.TableName)).Tables[0]
+                .Rows.Cast<System.Data.DataRow>().Select(r => r[0].ToString()).ToList();
+            var names = columns.Keys.Where(n => stored.Contains(n, StringComparer.OrdinalIgnoreCase)).ToList();
             var sql = exists
                 ? string.Format("UPDATE {0} SET {1} WHERE {2} = @P0", entity.TableName, string.Join(",", names.Select((n, i) => n + "=@P" + i)), pkColumn)
                 : string.Format("INSERT INTO {0} ({1}) VALUES ({2})", entity.TableName, string.Join(",", names), string.Join(",", names.Select((n, i) => "@P" + i)));

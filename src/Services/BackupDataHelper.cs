@@ -38,14 +38,3 @@ namespace Kingdee.BOS.Apm.App.Core.BackUpData
         }
     }
 }
-
-namespace Kingdee.BOS.Apm.App.Core.DataLog
-{
-    public static class DataMonitorHelper
-    {
-        public static void ClearCache(string formId)
-        {
-            throw new NotImplementedException();
-        }
-    }
-}
