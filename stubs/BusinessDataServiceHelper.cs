@@ -230,7 +230,7 @@ namespace Kingdee.BOS.ServiceHelper
             if (field is MulBaseDataField)
             {
                 var rows = new DynamicObjectCollection(new DynamicObjectType(field.Key));
-                var ids = value is string || value == null ? new[] { value } : ((IEnumerable)value).Cast<object>();
+                var ids = value == null ? new object[0] : value is string ? ((string)value).Split(',') : ((IEnumerable)value).Cast<object>();
                 foreach (var id in ids.Where(i => i != null && i.ToString() != ""))
                 {
                     var row = new DynamicObject(rows.DynamicCollectionItemPropertyType);

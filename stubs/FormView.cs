@@ -167,7 +167,6 @@ namespace Kingdee.BOS.Core.DynamicForm
         internal void ApplyFilter(FormView filter)
         {
             Model.FilterParameter.CustomFilter = filter.Model.DataObject;
-            runtime.Remove(filter);
             Bind();
             var form = meta.BusinessInfo.GetForm();
             if (Kind == "TreeReport")
@@ -179,6 +178,7 @@ namespace Kingdee.BOS.Core.DynamicForm
                 }
                 currentNode = treeNodes.FirstOrDefault();
             }
+            runtime.Remove(filter);
             LoadReportData();
         }
 

@@ -1,5 +1,9 @@
 using System;
 using Kingdee.BOS.Apm.DataChange;
+using Kingdee.BOS.Core;
+using Kingdee.BOS.JSON;
+using Kingdee.BOS.ServiceHelper;
+using Kingdee.BOS.Util;
 
 namespace Kingdee.BOS.Apm.DataChange
 {
@@ -32,9 +36,35 @@ namespace Kingdee.BOS.Apm.App.Core.BackUpData
 {
     public static class BackupDataHelper
     {
+        /// <summary>
+        /// 获取归档规则：管理员保存的用户参数，没有保存时为默认值
+        /// </summary>
         public static BackupRuleSetting GetBackupRuleSetting(Context ctx)
         {
-            throw new NotImplementedException();
+            var setting = new BackupRuleSetting();
+            string value = UserParamterServiceHelper.Load(ctx, "BOS_APMDataLogBackRuleUserKey", FormConst.AdministratorID, "");
+            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(value))
+            {
+                return setting;
+            }
+            JSONObject json = KDObjectConverter.DeserializeObject<JSONObject>(value);
+            if (json.ContainsKey("EnableBackToTable"))
+            {
+                setting.EnableBackToTable = json["EnableBackToTable"] != null && bool.Parse(json["EnableBackToTable"].ToString());
+            }
+            if (json.ContainsKey("BackToTableType"))
+            {
+                setting.BackToTableType = Convert.ToInt32(json["BackToTableType"]);
+            }
+            if (json.ContainsKey("BackWhenExceedCount"))
+            {
+                setting.BackWhenExceedCount = Convert.ToInt32(json["BackWhenExceedCount"]);
+            }
+            if (json.ContainsKey("BackWhenExceedDays"))
+            {
+                setting.BackWhenExceedDays = Convert.ToInt32(json["BackWhenExceedDays"]);
+            }
+            return setting;
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Kingdee.BOS.ServiceHelper;
 
 namespace Kingdee.BOS.Apm.ServiceHelper.DataLog
 {
@@ -47,9 +48,25 @@ namespace Kingdee.BOS.Apm.ServiceHelper.DataLog
 
     public static class DataLogServiceHelper
     {
+        /// <summary>
+        /// 获取业务对象的日志表名；没有映射记录时表名为空
+        /// </summary>
         public static DataLogMonitor GetMonitorTableName(Context ctx, string formId)
         {
-            throw new NotImplementedException();
+            var monitor = new DataLogMonitor();
+            using (var reader = DBServiceHelper.ExecuteReader(ctx,
+                "SELECT FWHOLETABLENAME, FDIFFTABLENAME, FWHOLEBACKTABLE, FDIFFBACKTABLE FROM T_APM_DATAMONITORMAP WHERE FFORMID = @FFORMID",
+                new List<SqlParam> { new SqlParam("@FFORMID", KDDbType.String, formId) }))
+            {
+                if (reader.Read())
+                {
+                    monitor.WholeTableName = reader.GetValue<string>("FWHOLETABLENAME");
+                    monitor.DiffTableName = reader.GetValue<string>("FDIFFTABLENAME");
+                    monitor.WholeBackTable = reader.GetValue<string>("FWHOLEBACKTABLE");
+                    monitor.DiffBackTable = reader.GetValue<string>("FDIFFBACKTABLE");
+                }
+            }
+            return monitor;
         }
 
         public static DataLogDiff CalculateDiffData(Context ctx, string formId, string dataId, long curBatchId, long preBatchId, bool isBackMode)
@@ -62,9 +79,22 @@ namespace Kingdee.BOS.Apm.ServiceHelper.DataLog
             throw new NotImplementedException();
         }
 
+        /// <summary>
+        /// 生成整体表、差异表的归档表（列相同），并记录到映射表
+        /// </summary>
         public static void GenBackupTable(Context ctx, string wholeTable, string diffTable, string formId)
         {
-            throw new NotImplementedException();
+            string wholeBackTable = wholeTable + "BK";
+            string diffBackTable = diffTable + "BK";
+            DBServiceHelper.Execute(ctx, string.Format("CREATE TABLE IF NOT EXISTS {0} AS SELECT * FROM {1} WHERE 1 = 0", wholeBackTable, wholeTable));
+            DBServiceHelper.Execute(ctx, string.Format("CREATE TABLE IF NOT EXISTS {0} AS SELECT * FROM {1} WHERE 1 = 0", diffBackTable, diffTable));
+            DBServiceHelper.Execute(ctx, "UPDATE T_APM_DATAMONITORMAP SET FWHOLEBACKTABLE = @FWHOLEBACKTABLE, FDIFFBACKTABLE = @FDIFFBACKTABLE WHERE FFORMID = @FFORMID",
+                new List<SqlParam>
+                {
+                    new SqlParam("@FWHOLEBACKTABLE", KDDbType.String, wholeBackTable),
+                    new SqlParam("@FDIFFBACKTABLE", KDDbType.String, diffBackTable),
+                    new SqlParam("@FFORMID", KDDbType.String, formId)
+                });
         }
 
         public static bool IsMissExtendField(Context ctx, string errMsg)
