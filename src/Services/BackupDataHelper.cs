@@ -1,5 +1,9 @@
 using System;
 using Kingdee.BOS.Apm.DataChange;
+using Kingdee.BOS.Core;
+using Kingdee.BOS.JSON;
+using Kingdee.BOS.ServiceHelper;
+using Kingdee.BOS.Util;
 
 namespace Kingdee.BOS.Apm.DataChange
 {
@@ -32,9 +36,44 @@ namespace Kingdee.BOS.Apm.App.Core.BackUpData
 {
     public static class BackupDataHelper
     {
+        /// <summary>
+        /// 归档规则的用户参数标识，与归档规则界面保存时所用的一致
+        /// </summary>
+        private const string DataLogBackRuleUserKey = "BOS_APMDataLogBackRuleUserKey";
+
+        /// <summary>
+        /// 读取归档规则：归档规则界面保存在管理员用户参数下的规则，未保存的键取默认值
+        /// </summary>
         public static BackupRuleSetting GetBackupRuleSetting(Context ctx)
         {
-            throw new NotImplementedException();
+            var setting = new BackupRuleSetting();
+            string value = UserParamterServiceHelper.Load(ctx, DataLogBackRuleUserKey, FormConst.AdministratorID, "");
+            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(value))
+            {
+                return setting;
+            }
+            var json = KDObjectConverter.DeserializeObject<JSONObject>(value);
+            if (json == null)
+            {
+                return setting;
+            }
+            if (json.ContainsKey("EnableBackToTable"))
+            {
+                setting.EnableBackToTable = json["EnableBackToTable"] != null && bool.Parse(json["EnableBackToTable"].ToString());
+            }
+            if (json.ContainsKey("BackToTableType"))
+            {
+                setting.BackToTableType = Convert.ToInt32(json["BackToTableType"]);
+            }
+            if (json.ContainsKey("BackWhenExceedCount"))
+            {
+                setting.BackWhenExceedCount = Convert.ToInt32(json["BackWhenExceedCount"]);
+            }
+            if (json.ContainsKey("BackWhenExceedDays"))
+            {
+                setting.BackWhenExceedDays = Convert.ToInt32(json["BackWhenExceedDays"]);
+            }
+            return setting;
         }
     }
 }
