@@ -32,6 +32,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         private DataTable listRows;
         private List<TreeNode> treeNodes;
         private TreeNode currentNode;
+        private string traceId;
 
         internal FormView(FormRuntime runtime, FormMetadata meta, DynamicFormShowParameter parameter, FormView parent, Action<FormResult> callback)
         {
@@ -63,7 +64,12 @@ namespace Kingdee.BOS.Core.DynamicForm
         public DynamicFormOpenParameter OpenParameter { get; private set; }
         public FormView ParentFormView { get; private set; }
         public string PageId { get; private set; }
-        public string TraceId { get; set; }
+        /// <summary>The page's performance trace id; setting it is recorded, as the host sends it to the client.</summary>
+        public string TraceId
+        {
+            get { return traceId; }
+            set { traceId = value; Record("trace id=" + value); }
+        }
         public BusinessInfo BusinessInfo { get { return meta.BusinessInfo; } }
         public BusinessInfo BillBusinessInfo { get { return meta.BusinessInfo; } }
         public LayoutInfo LayoutInfo { get { return meta.LayoutInfos[0]; } }

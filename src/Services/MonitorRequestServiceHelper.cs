@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using Kingdee.BOS.ServiceHelper;
 
 namespace Kingdee.BOS.Apm.ServiceHelper
 {
@@ -87,9 +89,46 @@ namespace Kingdee.BOS.Apm.ServiceHelper
 
     public static class MonitorRequestServiceHelper
     {
+        /// <summary>
+        /// 保存性能追踪：没有时插入，已有时只写入给出的值（停止时只写结束时间，保留开始时间）
+        /// </summary>
         public static void SaveTrace(Context ctx, PerformanceTrace trace)
         {
-            throw new NotImplementedException();
+            List<SqlParam> paras = new List<SqlParam>();
+            paras.Add(new SqlParam("@FTRACEID", KDDbType.String, trace.TraceId));
+            if (trace.BeginTime != default(DateTime))
+            {
+                paras.Add(new SqlParam("@FBEGINTIME", KDDbType.DateTime, trace.BeginTime));
+            }
+            if (trace.EndTime.HasValue)
+            {
+                paras.Add(new SqlParam("@FENDTIME", KDDbType.DateTime, trace.EndTime.Value));
+            }
+            if (trace.UserId != 0)
+            {
+                paras.Add(new SqlParam("@FUSERID", KDDbType.Int64, trace.UserId));
+            }
+            if (trace.ClientType != null)
+            {
+                paras.Add(new SqlParam("@FCLIENTTYPE", KDDbType.String, trace.ClientType));
+            }
+            List<string> columns = paras.Select(p => p.Name.Substring(1)).ToList();
+            string sql;
+            if (DBServiceHelper.ExecuteScalar<int>(ctx, "SELECT COUNT(1) FROM T_APM_TRACE WHERE FTRACEID = @FTRACEID", 0, paras[0]) == 0)
+            {
+                sql = string.Format("INSERT INTO T_APM_TRACE ({0}) VALUES ({1})",
+                    string.Join(",", columns), string.Join(",", columns.Select(c => "@" + c)));
+            }
+            else if (columns.Count > 1)
+            {
+                sql = string.Format("UPDATE T_APM_TRACE SET {0} WHERE FTRACEID = @FTRACEID",
+                    string.Join(",", columns.Skip(1).Select(c => c + " = @" + c)));
+            }
+            else
+            {
+                return;
+            }
+            DBServiceHelper.Execute(ctx, sql, paras);
         }
 
         public static PerformanceDataView GetPerformaceTraceView(Context ctx, string traceId)
