@@ -33,6 +33,7 @@ namespace Kingdee.BOS.Core.DynamicForm
         private List<TreeNode> treeNodes;
         private TreeNode currentNode;
         private string traceId;
+        private HashSet<string> drawnEntries;
 
         internal FormView(FormRuntime runtime, FormMetadata meta, DynamicFormShowParameter parameter, FormView parent, Action<FormResult> callback)
         {
@@ -136,13 +137,20 @@ namespace Kingdee.BOS.Core.DynamicForm
             {
                 listRows = DBServiceHelper.ExecuteDataSet(Context, "SELECT * FROM " + meta.BusinessInfo.Entrys[0].TableName).Tables[0];
             }
+            drawnEntries = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             plugIns.ForEach(p => p.BeforeBindData(EventArgs.Empty));
             plugIns.ForEach(p => p.AfterBindData(EventArgs.Empty));
             if (!IsList && Kind != "Report" && Kind != "TreeReport")
             {
                 Record("opened " + string.Join(", ", meta.BusinessInfo.Entrys.Where(e => !(e is EntryEntity)).SelectMany(e => e.Fields)
                     .Select(f => f.Key + "=" + FormRuntime.Text(Model.GetValue(f.Key)))));
+                // the bound entries' rows that no plug-in drew during the bind
+                foreach (var entry in meta.BusinessInfo.Entrys.Where(e => e is EntryEntity && !(e is SubEntryEntity) && !drawnEntries.Contains(e.Key)).ToList())
+                {
+                    UpdateView(entry.Key);
+                }
             }
+            drawnEntries = null;
             if (IsList)
             {
                 var head = meta.BusinessInfo.Entrys[0];
@@ -342,6 +350,10 @@ namespace Kingdee.BOS.Core.DynamicForm
             if (entity == null)
             {
                 return;
+            }
+            if (drawnEntries != null)
+            {
+                drawnEntries.Add(key);
             }
             var rows = Model.GetEntityDataObject(entity);
             for (int i = 0; i < rows.Count; i++)

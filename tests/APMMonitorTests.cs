@@ -44,6 +44,8 @@ namespace Apm.Tests
 
             host.Click("FSHOWLOG");
             Assert.Contains(host.Lines, l => l.StartsWith("[BOS_APMMonitor] show BOS_APMLogShow Default ApmTraceId=" + traceId + " StopApm=1"));
+            Assert.Equal("BOS_APMLogShow", host.Current.FormId);
+            host.Close();
 
             host.Click("FSTOPAPM");
             Assert.Equal(1, Traces(host));
