@@ -32,6 +32,8 @@ namespace Kingdee.BOS.Core.DynamicForm
         private DataTable listRows;
         private List<TreeNode> treeNodes;
         private TreeNode currentNode;
+        private string traceId;
+        private HashSet<string> drawnEntries;
 
         internal FormView(FormRuntime runtime, FormMetadata meta, DynamicFormShowParameter parameter, FormView parent, Action<FormResult> callback)
         {
@@ -63,7 +65,12 @@ namespace Kingdee.BOS.Core.DynamicForm
         public DynamicFormOpenParameter OpenParameter { get; private set; }
         public FormView ParentFormView { get; private set; }
         public string PageId { get; private set; }
-        public string TraceId { get; set; }
+        /// <summary>The page's performance trace id; setting it is recorded, as the host sends it to the client.</summary>
+        public string TraceId
+        {
+            get { return traceId; }
+            set { traceId = value; Record("trace id=" + value); }
+        }
         public BusinessInfo BusinessInfo { get { return meta.BusinessInfo; } }
         public BusinessInfo BillBusinessInfo { get { return meta.BusinessInfo; } }
         public LayoutInfo LayoutInfo { get { return meta.LayoutInfos[0]; } }
@@ -130,13 +137,20 @@ namespace Kingdee.BOS.Core.DynamicForm
             {
                 listRows = DBServiceHelper.ExecuteDataSet(Context, "SELECT * FROM " + meta.BusinessInfo.Entrys[0].TableName).Tables[0];
             }
+            drawnEntries = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             plugIns.ForEach(p => p.BeforeBindData(EventArgs.Empty));
             plugIns.ForEach(p => p.AfterBindData(EventArgs.Empty));
             if (!IsList && Kind != "Report" && Kind != "TreeReport")
             {
                 Record("opened " + string.Join(", ", meta.BusinessInfo.Entrys.Where(e => !(e is EntryEntity)).SelectMany(e => e.Fields)
                     .Select(f => f.Key + "=" + FormRuntime.Text(Model.GetValue(f.Key)))));
+                // the bound entries' rows that no plug-in drew during the bind
+                foreach (var entry in meta.BusinessInfo.Entrys.Where(e => e is EntryEntity && !(e is SubEntryEntity) && !drawnEntries.Contains(e.Key)).ToList())
+                {
+                    UpdateView(entry.Key);
+                }
             }
+            drawnEntries = null;
             if (IsList)
             {
                 var head = meta.BusinessInfo.Entrys[0];
@@ -336,6 +350,10 @@ namespace Kingdee.BOS.Core.DynamicForm
             if (entity == null)
             {
                 return;
+            }
+            if (drawnEntries != null)
+            {
+                drawnEntries.Add(key);
             }
             var rows = Model.GetEntityDataObject(entity);
             for (int i = 0; i < rows.Count; i++)
