@@ -125,8 +125,8 @@ namespace Kingdee.BOS.Apm.ServiceHelper.DataLog
                 WriteDiffRows(ctx, monitor.DiffTableName, calculator);
             }
 
-            DBServiceHelper.Execute(ctx, string.Format("UPDATE {0} SET FUPDATESTATUS = '1', FUPDATEDATE = @FUPDATEDATE WHERE FID = @FID", monitor.WholeTableName),
-                new List<SqlParam> { new SqlParam("@FUPDATEDATE", KDDbType.DateTime, DateTime.Now), new SqlParam("@FID", KDDbType.Int64, batchId) });
+            DBServiceHelper.Execute(ctx, string.Format("UPDATE {0} SET FUPDATESTATUS = '1', FUPDATEDATE = GETDATE() WHERE FID = @FID", monitor.WholeTableName),
+                new List<SqlParam> { new SqlParam("@FID", KDDbType.Int64, batchId) });
         }
 
         /// <summary>
