@@ -98,6 +98,9 @@ namespace Apm.Tests
             }, Grid(host, 0));
 
             host.Open("BOS_DataLogDiffPara");
+            host.Close();
+            Assert.DoesNotContain("[BOS_DataLogDiff] refresh", host.Lines);
+            host.Open("BOS_DataLogDiffPara");
             host.Set("FViewType", "1");
             host.Save();
             var from = host.Lines.Count;
