@@ -174,6 +174,8 @@ namespace Kingdee.BOS.Core.Metadata
             }
             var sub = new BusinessInfo(form);
             sub.Entrys.AddRange(Entrys.Where(keep.Contains));
+            // the entities are shared, so their row types stay those of the whole form
+            sub.type = GetDynamicObjectType();
             return sub;
         }
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Kingdee.BOS.Apm.Business.DataLog;
 using Kingdee.BOS.Host;
+using Kingdee.BOS.ServiceHelper;
 using Xunit;
 
 namespace Apm.Tests
@@ -27,7 +28,9 @@ namespace Apm.Tests
                 + "INSERT INTO T_DEMO_ORDER (FID, FBILLNO) VALUES (1001, 'SO-1');"
                 + "INSERT INTO T_DEMO_ORDERENTRY (FENTRYID, FID, FSEQ) VALUES (11, 1001, 1), (12, 1001, 2);"
                 + "INSERT INTO T_DEMO_ORDERSUBENTRY (FDETAILID, FENTRYID, FSEQ) VALUES (121, 12, 1);"
-                + "INSERT INTO T_APM_AORDER (FID, FOBJID, FBILLNO, FOPERATETYPE) VALUES (1, '1001', 'SO-1', 1), (2, '1001', 'SO-1', 3);"
+                + "INSERT INTO T_APM_AORDER (FID, FOBJID, FBILLNO, FOPERATETYPE, FData) VALUES"
+                + " (1, '1001', 'SO-1', 1, '{\"Id\":1001,\"BillNo\":\"SO-1\",\"Entry\":[{\"Id\":12,\"Seq\":2,\"MaterialName\":\"screw\"}]}'),"
+                + " (2, '1001', 'SO-1', 3, '{\"Id\":1001,\"BillNo\":\"SO-1\",\"Entry\":[{\"Id\":12,\"Seq\":2,\"MaterialName\":\"nut\"}]}');"
                 + "INSERT INTO T_APM_AORDER (FID, FOBJID, FBILLNO, FOPERATETYPE, FCREATEDATE) VALUES (3, '1001', 'SO-1', 3, datetime('now', '-40 days'));"
                 + "INSERT INTO T_APM_BORDER (FID, FBATCHID, FOBJID, FFIELDKEY, FOLDDISPVAL, FDISPVAL, FENTITYID, FPARENTID)"
                 + " VALUES (1, 2, '1001', 'FDescription', '[{\"Key\":2052,\"Value\":\"旧\"}]', '[{\"Key\":2052,\"Value\":\"新\"}]', NULL, NULL),"
@@ -64,6 +67,41 @@ namespace Apm.Tests
             var from = host.Lines.Count;
             host.Node("FTreeView", "DEMO_SysParam");
             Assert.Equal(new[] { "总部_主账簿", "数据中心" }, Rows(host, "BOS_DataMonitorTreeRpt", from).Select(r => r.Split(", ")[2].Substring(8)));
+        }
+
+        [Fact]
+        public void TheSummaryReportComparesTwoVersionsOfOneObject()
+        {
+            var host = HostWithVersions();
+            host.RunSql("INSERT INTO T_APM_AORDER (FID, FOBJID, FBILLNO, FOPERATETYPE, FData) VALUES (4, '1002', 'SO-2', 1, '{}')");
+            host.Open("BOS_DataMonitorTreeRpt", Params("BOS_DataLogFormId=DEMO_Order"));
+            host.Ok();
+            host.Select(1);
+            host.Bar("tbDiff");
+            Assert.Equal("[BOS_DataMonitorTreeRpt] warning: 请选择2行数据进行对比", host.Lines.Last());
+            host.Select(1, 3);
+            host.Bar("tbTreeDiff");
+            Assert.Equal("[BOS_DataMonitorTreeRpt] error: 请选择2项相同的内码数据进行对比", host.Lines.Last());
+            host.Select(2, 1);
+            host.Bar("tbDiff");
+            Assert.Contains("[BOS_DataMonitorTreeRpt] show BOS_DataLogDiff Modal PreBatchId=1 CurBatchId=2 BOS_DataLogDataId=1001 IsBackDataMode=False "
+                + "BOS_DataLogFormId=DEMO_Order DataLogBillViewMode=False", host.Lines);
+            Assert.Contains("[BOS_DataLogDiff] grid FEntity: 1 | 1 | Entry.物料 | screw | nut | Entry(序号2) | 3 | 3", host.Lines);
+            host.Close();
+            host.Bar("tbTreeDiff");
+            Assert.Contains(host.Lines, l => l.StartsWith("[BOS_DataChangeCompare] tree FTreeViewLeft:") && l.EndsWith("物料 : screw (#FFA500)"));
+            host.Close();
+
+            host.Select(2);
+            host.Bar("tbViewDetails");
+            Assert.Equal("1", DBServiceHelper.ExecuteScalar<string>(null, "SELECT FUPDATESTATUS FROM T_APM_AORDER WHERE FID = 2", null));
+            Assert.Equal(1, DBServiceHelper.ExecuteScalar<int>(null, "SELECT COUNT(1) FROM T_APM_BORDER WHERE FBATCHID = 2", 0));
+            Assert.Contains("[BOS_DataLogDiff] grid FEntity: 1 | 1 | Entry.物料 | screw | nut | Entry(序号2) | 3 | 3", host.Lines);
+            host.Close();
+            host.RunSql("UPDATE T_APM_BORDER SET FDISPVAL = 'bolt' WHERE FBATCHID = 2");
+            host.Node("FTreeView", "DEMO_Order");
+            host.Cell("FBILLNO", 2);
+            Assert.Contains("[BOS_DataLogDiff] grid FEntity: 1 | 1 | Entry.物料 | screw | bolt | Entry(序号2) | 3 | 3", host.Lines);
         }
 
         [Fact]
