@@ -142,6 +142,28 @@ namespace Apm.Tests
         }
 
         [Fact]
+        public void TheDetailsReportOpenedForOneBillListsOnlyThatBillsChanges()
+        {
+            var host = HostWithVersions();
+            host.Open("BOS_DataLogBackRule");
+            host.Set("FEnableBackToTable", "true");
+            host.Set("FBackWhenExceedCount", "5");
+            host.Click("FOK");
+            host.RunSql("INSERT INTO T_APM_BORDER (FID, FBATCHID, FOBJID, FFIELDKEY) VALUES (4, 3, '1002', 'FDescription')");
+            host.Open("BOS_MonitroDetailsRpt", Params("BOS_DataLogFormId=DEMO_Order"));
+            host.Ok();
+            Assert.Equal(4, Rows(host, "BOS_MonitroDetailsRpt", 0).Count);
+            var from = host.Lines.Count;
+            host.Open("BOS_MonitroDetailsRpt", Params("BOS_DataLogFormId=DEMO_Order", "DataLogBillViewMode=True", "BOS_DataLogDataId=1002"));
+            host.Ok();
+            Assert.Equal(new[] { "row 1: FID=4" }, Rows(host, "BOS_MonitroDetailsRpt", from).Select(r => r.Substring(0, r.IndexOf(','))));
+            host.Bar("tbBackQuery");
+            host.RunSql("INSERT INTO T_APM_BORDERBK (FID, FBATCHID, FOBJID, FCREATEDATE) VALUES (8, 0, '1001', datetime('now', '-40 days')), (9, 0, '1002', datetime('now', '-40 days'))");
+            host.Bar("tbBackQuery");
+            Assert.Equal(new[] { "row 1: FID=9" }, Rows(host, "BOS_MonitroDetailsBackRpt", from).Select(r => r.Substring(0, r.IndexOf(','))));
+        }
+
+        [Fact]
         public void ArchiveQueryIsRefusedWithoutArchivingOrArchiveTables()
         {
             var host = HostWithVersions();

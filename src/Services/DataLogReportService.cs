@@ -26,11 +26,7 @@ namespace Kingdee.BOS.Apm.App.Core.DataLog
             var tables = DataLogReport.SetTableParams(ctx, formId, IsBackDataMode, rptParams);
             var parameters = new List<SqlParam>();
             string where = DataLogReport.DateAndBillNoFilter(filter, "", "W.", parameters);
-            if (Convert.ToBoolean(GetParam(rptParams, "DataLogBillViewMode")))
-            {
-                where += " AND FOBJID = @FOBJID";
-                parameters.Add(new SqlParam("@FOBJID", KDDbType.String, Convert.ToString(GetParam(rptParams, "BOS_DataLogDataId"))));
-            }
+            where += DataLogReport.BillFilter(rptParams, "W.FOBJID", parameters);
             string sql = string.Format(@"SELECT FID, FOBJID, FBILLNO, FOPERATETYPE, FCREATEID, FCREATEDATE, FUPDATESTATUS
                                            FROM {0} W WHERE 1 = 1 {1} ORDER BY FID", tables[0], where);
             return DataLogReport.Query(ctx, tables[0], sql, parameters);
@@ -74,6 +70,7 @@ namespace Kingdee.BOS.Apm.App.Core.DataLog
             where += DataLogReport.Equal(filter, "QkObjId", "D.FOBJID", parameters);
             where += DataLogReport.Equal(filter, "QkBatchId", "D.FBATCHID", parameters);
             where += DataLogReport.Equal(filter, "QkField", "D.FFIELDKEY", parameters);
+            where += DataLogReport.BillFilter(rptParams, "D.FOBJID", parameters);
             string sql = string.Format(@"SELECT D.FID, D.FBATCHID, D.FOBJID, W.FBILLNO, D.FFIELDKEY, D.FOLDDISPVAL, D.FDISPVAL,
                                                 D.FENTITYID, D.FPARENTID, D.FOPERATETYPE, D.FENTITYOPERATETYPE, D.FCREATEID,
                                                 D.FCREATEDATE, D.FOBJID AS FRowInfo
@@ -124,6 +121,20 @@ namespace Kingdee.BOS.Apm.App.Core.DataLog
                 parameters.Add(new SqlParam("@FENDDATE", KDDbType.DateTime, filter["QkEndDatetime"]));
             }
             return where + Equal(filter, "QkBillNo", billPrefix + "FBILLNO", parameters);
+        }
+
+        /// <summary>
+        /// 单据数据日志查看模式且传入单据内码时，只查该单据
+        /// </summary>
+        public static string BillFilter(RptParams rptParams, string column, List<SqlParam> parameters)
+        {
+            object dataId = DataMonitorReportService.GetParam(rptParams, "BOS_DataLogDataId");
+            if (!Convert.ToBoolean(DataMonitorReportService.GetParam(rptParams, "DataLogBillViewMode")) || ObjectUtils.IsNullOrEmptyOrWhiteSpace(dataId))
+            {
+                return "";
+            }
+            parameters.Add(new SqlParam("@FOBJID", KDDbType.String, dataId.ToString()));
+            return string.Format(" AND {0} = @FOBJID", column);
         }
 
         /// <summary>
