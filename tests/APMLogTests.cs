@@ -58,6 +58,7 @@ namespace Apm.Tests
             host.RowClick("FPageEntity", 0);
             Assert.Contains(host.Lines, l => l.StartsWith("[BOS_APMLogShow] FRequestEntity row 1: RequestId=R2"));
             Assert.Equal("[BOS_APMLogShow] forecolor FRequestEntity.Action row 1=#458B00", host.Lines.Last());
+            Assert.Equal("FRequestEntity", host.Current.BusinessInfo.GetField("Action").Entity.Key);
             host.RowClick("FRequestEntity", 0);
             Assert.Equal(new[] { "C.Wait", "C.Load", "C.Save", "C.Check" }, Rows(host, "LogEntity", "Method"));
             Assert.Equal("[BOS_APMLogShow] focus FLogEntity row 3", host.Lines.Last());
