@@ -23,6 +23,14 @@ namespace Kingdee.BOS
         public string UserName { get; set; }
         public ClientType ClientType { get; set; }
         public string ConsolePageId { get; set; }
+
+        /// <summary>The same session as another client type sees it.</summary>
+        internal Context WithClientType(ClientType clientType)
+        {
+            var context = (Context)MemberwiseClone();
+            context.ClientType = clientType;
+            return context;
+        }
     }
 
     public class KDException : Exception

@@ -60,7 +60,8 @@ namespace Kingdee.BOS.Core.DynamicForm
         public string FormId { get { return meta.Id; } }
         public string Kind { get { return meta.BusinessInfo.GetForm().Kind; } }
         public bool IsList { get; private set; }
-        public Context Context { get { return runtime.Context; } }
+        /// <summary>A mobile form's view runs in a context of the mobile client type.</summary>
+        public Context Context { get { return Kind == "Mobile" ? runtime.Context.WithClientType(ClientType.Mobile) : runtime.Context; } }
         public FormModel Model { get; private set; }
         public DynamicFormOpenParameter OpenParameter { get; private set; }
         public FormView ParentFormView { get; private set; }

@@ -78,6 +78,7 @@ namespace Apm.Tests
             host.Click("FOPENAPM");
             var traceId = page.TraceId;
             Assert.Equal(traceId, form.Model.GetValue("FTraceId"));
+            Assert.Equal("8", Trace(host, "FCLIENTTYPE", traceId));
             Assert.Contains("[BOS_MobAPMMonitor] notification(Notice): 已经开启监控", host.Lines);
             Assert.Equal("[BOS_MobAPMMonitor] control FSTOPAPM visible=True", host.Lines.Last(l => l.Contains("FSTOPAPM")));
 
