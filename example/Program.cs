@@ -49,7 +49,7 @@ public static class Program
             case "entrybar": runtime.EntryBar(w[0]); break;
             case "rowclick": runtime.RowClick(w[0], int.Parse(w[1])); break;
             case "rowdblclick": runtime.RowDoubleClick(w[0], int.Parse(w[1])); break;
-            case "select": runtime.Select(w[0].Split(',').Select(int.Parse).ToArray()); break;
+            case "select": runtime.Select(w.Length == 0 ? new int[0] : w[0].Split(',').Select(int.Parse).ToArray()); break;
             case "node": runtime.Node(w[0], w[1]); break;
             case "cell": runtime.Cell(w[0], int.Parse(w[1])); break;
             case "ok": runtime.Ok(); break;

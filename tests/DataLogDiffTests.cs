@@ -127,6 +127,15 @@ namespace Apm.Tests
             Assert.Equal(9, grid.Count);
             Assert.Equal("4 | 4 | Entry.物料 | screw | bolt | Entry(序号2) | 3 | 3", grid[3]);
 
+            // a stored row whose values match gets no grid row; the others keep their place in the grid and the model
+            host.Close();
+            host.RunSql("UPDATE T_APM_BORDER SET FDISPVAL = FOLDDISPVAL WHERE FFIELDKEY = 'FDate'");
+            var from = host.Lines.Count;
+            host.Open("BOS_DataLogDiff", Params("0", "2", "isViewDetails=True", "DiffTableName=T_APM_BORDER", "WholeTableName=T_APM_AORDER"));
+            grid = Grid(host, from);
+            Assert.Equal("3 | 3 | Entry.物料 | screw | bolt | Entry(序号2) | 3 | 3", grid[2]);
+            Assert.Equal(grid.Select(g => g.Split(" | ")[2]), Enumerable.Range(0, 8).Select(i => host.Current.Model.GetValue("FFIELDKEY", i)));
+
             // the first version against none: every value is added
             DataLogServiceHelper.CalculateDiffData(host.Context, "DEMO_Order", "1001", 1);
             Assert.Equal(new[] { "1", "1" }, DBServiceHelper.ExecuteDataSet(null, "SELECT DISTINCT FOPERATETYPE, FENTITYOPERATETYPE FROM T_APM_BORDER WHERE FBATCHID = 1")

@@ -149,6 +149,7 @@ namespace Apm.Tests
             Assert.Matches("^T_APM_[0-9]+$", table);
             host.Bar("tbScript");
             var script = (string)host.Current.Model.GetValue("FRemarks");
+            Assert.Matches(@"\{ts'\d{4}-\d{2}-\d{2} \d{2}:\d{2}:\d{2}' \}", script);
             Assert.Equal(16, script.Split(new[] { ";" + System.Environment.NewLine }, System.StringSplitOptions.None).Length - 1);
             Assert.Contains("INSERT INTO T_APM_DATAMONITORMAP(FFORMID,FWHOLETABLENAME,FDIFFTABLENAME,FENABLED)VALUES('DEMO_Order','" + table + "','" + table + "B','1')", script);
         }

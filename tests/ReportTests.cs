@@ -76,6 +76,10 @@ namespace Apm.Tests
             host.RunSql("INSERT INTO T_APM_AORDER (FID, FOBJID, FBILLNO, FOPERATETYPE, FData) VALUES (4, '1002', 'SO-2', 1, '{}')");
             host.Open("BOS_DataMonitorTreeRpt", Params("BOS_DataLogFormId=DEMO_Order"));
             host.Ok();
+            var from = host.Lines.Count;
+            host.Select();
+            host.Bar("tbDiff");
+            Assert.Equal(from, host.Lines.Count);
             host.Select(1);
             host.Bar("tbDiff");
             Assert.Equal("[BOS_DataMonitorTreeRpt] warning: 请选择2行数据进行对比", host.Lines.Last());
@@ -178,6 +182,18 @@ namespace Apm.Tests
             host.Ok();
             host.Bar("tbBackFile");
             Assert.Equal("BOS_DataLogCleanFile", host.Current.FormId);
+
+            // archiving on, but the form has no log tables to archive
+            host.Open("BOS_DataLogBackRule");
+            host.Set("FEnableBackToTable", "true");
+            host.Click("FOK");
+            foreach (var report in new[] { "BOS_DataMonitorTreeRpt", "BOS_MonitroDetailsRpt" })
+            {
+                host.Open(report, Params("BOS_DataLogFormId=ORG_Organizations"));
+                host.Ok();
+                host.Bar("tbBackQuery");
+                Assert.Equal("[" + report + "] message(Notice): 归档表没有数据", host.Lines.Last());
+            }
         }
 
         [Fact]

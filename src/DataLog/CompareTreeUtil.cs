@@ -212,7 +212,6 @@ namespace Kingdee.BOS.Apm.Business.DataLog
         {
             var treeNodes = new List<TreeNode>();
 
-            List<TreeNode> children = null;
             int index = 0;
             string nodeId;
             foreach (var item in array)
@@ -226,6 +225,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                 // The default id and caption come from the row's position in the array, e.g.
                 // "FEntity_3" and "[3]".
                 nodeId = string.Format("{0}_{1}", entityKey, index);
+                List<TreeNode> children = null;
                 var node = new TreeNode
                 {
                     id = nodeId,
@@ -244,9 +244,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                         node.text = id.ToString();
                         node.id = string.Format("{0}_{1}", entityKey, id);
                     }
-                    // Children take the position-based nodeId as parent even when node.id was
-                    // replaced by the row Id.
-                    children = GetDataTree(info, jsonObject, nodeId,id == null? index.ToString(): id.ToString(), entityKey);
+                    children = GetDataTree(info, jsonObject, node.id,id == null? index.ToString(): id.ToString(), entityKey);
                 }
                 else if (item is JArray)
                 {
@@ -255,8 +253,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                     children = GetDataTreeByArray(info, (JArray)item, nodeId, entityKey);
                 }
 
-                // children is declared outside the loop, so a row that is neither object nor array
-                // gets the previous row's children.
+                // A row that is neither object nor array has no children.
                 node.children = children;
                 treeNodes.Add(node);
                 index++;

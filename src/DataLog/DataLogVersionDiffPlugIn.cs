@@ -541,9 +541,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             {
                 //第几行的信息
                 var diff = dataLogModel.DiffDetails[index];
-                // Rows whose old and new display values match, ignoring case, get no grid row. The
-                // JSON row numbers still come from index + 1. For example, if the second of three
-                // rows is skipped, the rows shown are numbered 1 and 3.
+                // Rows whose old and new display values match, ignoring case, get no grid row.
                 if (StringUtils.EqualsIgnoreCase(diff.Value, diff.OldValue))
                 {
                     // 如果值相同，直接跳过
@@ -556,8 +554,8 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                 // 显示常驻展示出来
                 JSONArray jo_0 = new JSONArray
                 {
-                    index + 1,
-                    index + 1
+                    models.Count,
+                    models.Count
                 };
 
                 Field field = metadata.BusinessInfo.GetField(diff.Key);
@@ -570,7 +568,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                     fieldName = field.Entity.Name + "." + fieldAppearance.Caption;
                 }
 
-                Model.SetValue("FFIELDKEY", fieldName, index);
+                Model.SetValue("FFIELDKEY", fieldName, models.Count - 1);
                 jo_0.Add(fieldName);
 
                 //明细行的差异信息
@@ -618,7 +616,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             }
 
             // Paging is off, so every row is sent in one payload.
-            jo.Put("rowcount", dataLogModel.DiffDetails.Count);
+            jo.Put("rowcount", models.Count);
             jo.Put("rows", ja);
             jo.Put("isSplitPage", false);
 

@@ -238,10 +238,10 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                     return;
                 }
 
-                // DiffBackTable is put straight into the SQL text, so this query only works once
-                // the lookup or the GenBackupTable call above has filled it with a table name.
+                // DiffBackTable is put straight into the SQL text. Without an archive table (no diff
+                // table to archive) there is nothing to count.
                 string sqlStr = $"SELECT COUNT(1) FROM {dataLog.DiffBackTable}";
-                int iCount = DBServiceHelper.ExecuteScalar<int>(Context, sqlStr, default(int));
+                int iCount = ObjectUtils.IsNullOrEmptyOrWhiteSpace(dataLog.DiffBackTable) ? 0 : DBServiceHelper.ExecuteScalar<int>(Context, sqlStr, default(int));
                 if (iCount == 0)
                 {
                     this.View.ShowMessage(ResManager.LoadKDString("归档表没有数据", "00220507030032845", SubSystemType.BOS)); //归档表没有数据

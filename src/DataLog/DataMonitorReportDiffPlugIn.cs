@@ -300,8 +300,8 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                 // 下面是为了判断归档表数据量是否是0
                 string sql = $"SELECT COUNT(1) FROM {monitorTableInfo.WholeBackTable}";
                 // The count decides whether the archive report opens at all. If the archive table
-                // is empty, the user gets a notice instead of an empty modal.
-                int backRecordCount = DBServiceHelper.ExecuteScalar<int>(this.Context, sql, 0, null);
+                // is empty or missing, the user gets a notice instead of an empty modal.
+                int backRecordCount = ObjectUtils.IsNullOrEmptyOrWhiteSpace(monitorTableInfo.WholeBackTable) ? 0 : DBServiceHelper.ExecuteScalar<int>(this.Context, sql, 0, null);
 
                 if (backRecordCount == 0)
                 {
@@ -331,7 +331,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             // first row and passed to every action; the diff paths check that the selected rows
             // share it.
             DataRow[] dataRows = this.SysReportView.SelectedDataRows;
-            if (dataRows == null)
+            if (dataRows == null || dataRows.Length == 0)
             {
                 return;
             }
