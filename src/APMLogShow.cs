@@ -133,8 +133,12 @@ namespace Kingdee.BOS.Apm.Business
         /// </summary>
         private void InitData()
         {
-            // On refresh this replaces the cached view, but the grids keep their rows until they
-            // are bound again.
+            // On refresh this releases and replaces the cached view, but the grids keep their rows
+            // until they are bound again.
+            if (_performanceDataView != null)
+            {
+                _performanceDataView.Dispose();
+            }
             _performanceDataView = MonitorRequestServiceHelper.GetPerformaceTraceView(this.Context, this._traceId);
         }
 
@@ -391,6 +395,10 @@ namespace Kingdee.BOS.Apm.Business
                 return;
             }
             string curPageId = pageCol[row]["PageId"].ToString();
+            if (this._performanceDataView == null)
+            {
+                return;
+            }
             // Unfinished requests always pass the filter. Finished ones must take at least
             // _minTime. For example, with _minTime = 500, a 499 ms request is hidden and an open
             // one is shown.
@@ -399,10 +407,6 @@ namespace Kingdee.BOS.Apm.Business
                                                        ((a.TimeConsuming >= _minTime && a.EndTime != null) ||
                                                        a.EndTime == null)
                                                        select a;
-            if (this._performanceDataView == null)
-            {
-                return;
-            }
             int rowIndex = 0;
             EntryGrid entryGrid = this.View.GetControl<EntryGrid>(APM_LOG_REQUEST_KEY);
             List<KeyValuePair<int, string>> colors = new List<KeyValuePair<int, string>>();
