@@ -491,22 +491,22 @@ namespace Kingdee.BOS.Apm.Business
             }
             // The log grid is cleared first, so a bad request row leaves it empty.
             logCol.Clear();
-            DynamicObjectCollection pageCol = this.Model.DataObject[APM_LOG_REQUEST] as DynamicObjectCollection;
-            if (pageCol == null || pageCol.Count == 0 || row >= pageCol.Count)
+            DynamicObjectCollection requestCol = this.Model.DataObject[APM_LOG_REQUEST] as DynamicObjectCollection;
+            if (requestCol == null || requestCol.Count == 0 || row >= requestCol.Count)
             {
                 return;
             }
 
-            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(pageCol[row]["RequestId"]))
+            if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(requestCol[row]["RequestId"]))
             {
                 return;
             }
-            EntryGrid entryGird = this.View.GetControl<EntryGrid>(APM_LOG_DETAIL_KEY);
-            string curRequstId = pageCol[row]["RequestId"].ToString();
+            EntryGrid entryGrid = this.View.GetControl<EntryGrid>(APM_LOG_DETAIL_KEY);
+            string curRequestId = requestCol[row]["RequestId"].ToString();
             // The same rule as the request filter: open entries are always kept, and finished ones
             // need at least _minLogTime.
             IEnumerable<PerformanceTraceData> datas = from a in this._performanceDataView.Datas
-                                                      where a.RequestId == curRequstId &&
+                                                      where a.RequestId == curRequestId &&
                                                       ((a.TimeConsuming >= this._minLogTime && a.EndTime != null) ||
                                                       a.EndTime == null)
                                                       select a;
@@ -544,13 +544,12 @@ namespace Kingdee.BOS.Apm.Business
             // 设置行显示
             foreach (var a in colors)
             {
-                entryGird.SetForecolor("FMethod", a.Value, a.Key);
+                entryGrid.SetForecolor("FMethod", a.Value, a.Key);
             }
             TabControl mainTab = this.View.GetControl<TabControl>("FMainTab");
             // The view switches to the log tab so the focused row is visible.
             mainTab.SelectedTabItemKey = "FTabPanelLog";
-            EntryGrid gird = this.View.GetControl<EntryGrid>("FlOGEntity");
-            gird.SetFocusRowIndex(this._curLogRow);
+            entryGrid.SetFocusRowIndex(this._curLogRow);
         }
 
         /// <summary>
@@ -558,7 +557,7 @@ namespace Kingdee.BOS.Apm.Business
         /// </summary>
         private void BindSummary()
         {
-            EntryGrid formGird = this.View.GetControl<EntryGrid>(APM_LOG_SUMMARY_KEY);
+            EntryGrid summaryGrid = this.View.GetControl<EntryGrid>(APM_LOG_SUMMARY_KEY);
             DynamicObjectCollection logCol = this.Model.DataObject[APM_LOG_SUMMARY] as DynamicObjectCollection;
             if (logCol == null)
             {
@@ -601,7 +600,7 @@ namespace Kingdee.BOS.Apm.Business
             // 设置行显示
             foreach (var a in colors)
             {
-                formGird.SetForecolor("FSOPERATENAME", a.Value, a.Key);
+                summaryGrid.SetForecolor("FSOPERATENAME", a.Value, a.Key);
             }
         }
 
