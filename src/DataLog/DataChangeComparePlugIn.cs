@@ -53,9 +53,9 @@ namespace Kingdee.BOS.Apm.Business.DataLog
         private List<TreeNode> rightTreeSource;
 
         //比对配色情况
-        private const string ADD_FORCECOLOR = "#00FF00";
-        private const string DEL_FORCECOLOR = "#FF0000";
-        private const string DIFF_FORCECOLOR = "#FFA500";
+        private const string ADD_FORECOLOR = "#00FF00";
+        private const string DEL_FORECOLOR = "#FF0000";
+        private const string DIFF_FORECOLOR = "#FFA500";
 
         /// <summary>
         /// 页面及插件初始化事件
@@ -110,9 +110,9 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             // Colouring runs after both trees are built; it starts at the root level, where nodes
             // are filtered by parent id "0".
             AnalysisTreeDiff(leftTreeSource, rightTreeSource, "0");
-            View.GetControl("FLabelDel").SetCustomPropertyValue("backcolor", DEL_FORCECOLOR);
-            View.GetControl("FLabelAdd").SetCustomPropertyValue("backcolor", ADD_FORCECOLOR);
-            View.GetControl("FLabelModify").SetCustomPropertyValue("backcolor", DIFF_FORCECOLOR);
+            View.GetControl("FLabelDel").SetCustomPropertyValue("backcolor", DEL_FORECOLOR);
+            View.GetControl("FLabelAdd").SetCustomPropertyValue("backcolor", ADD_FORECOLOR);
+            View.GetControl("FLabelModify").SetCustomPropertyValue("backcolor", DIFF_FORECOLOR);
         }
 
         public override void BarItemClick(BarItemClickEventArgs e)
@@ -133,17 +133,17 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             ExcelOperation excelOperation = new ExcelOperation();
             try
             {
-                string text = string.Format("{0}_{1}",ResManager.LoadKDString("数据监控差异对比", "00215179000005111", SubSystemType.BASE), DateTime.Now.ToString("yyyyMMddHHmmssff"));
-                text = string.Format("{0}{1}", text,".xlsx");
+                string fileName = string.Format("{0}_{1}",ResManager.LoadKDString("数据监控差异对比", "00215179000005111", SubSystemType.BASE), DateTime.Now.ToString("yyyyMMddHHmmssff"));
+                fileName = string.Format("{0}{1}", fileName,".xlsx");
                 excelOperation.BeginExport();
                 // The table is written exactly as queried, so the sheet holds raw snapshot rows
                 // rather than the coloured differences.
                 excelOperation.TableToExcel(exportDt, true, 0, 0);
                 // The file name carries the time down to hundredths of a second, so two exports
                 // seconds apart get different files in the temp folder.
-                string text2 = PathUtils.GetServerPath(KeyConst.TEMPFILEPATH, PathUtils.UrlEncode(text));
-                excelOperation.EndExport(text2, SaveFileType.Strem);
-                DownLoadFile(text2);
+                string filePath = PathUtils.GetServerPath(KeyConst.TEMPFILEPATH, PathUtils.UrlEncode(fileName));
+                excelOperation.EndExport(filePath, SaveFileType.Strem);
+                DownLoadFile(filePath);
             }
             catch (Exception ex)
             {
@@ -172,7 +172,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
         /// </summary>
         /// <param name="child"></param>
         /// <param name="color"></param>
-        private void NoteChildColor(List<TreeNode> child, string color)
+        private void SetChildNodeColor(List<TreeNode> child, string color)
         {
             if (child == null)
             {
@@ -224,9 +224,9 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                     TreeNode temp = childLeft.FirstOrDefault(f => f.id.Equals(id));
                     if (temp != null)
                     {
-                        temp.Forecolor = DEL_FORCECOLOR;
+                        temp.Forecolor = DEL_FORECOLOR;
                         // Only the direct children are coloured, not deeper levels.
-                        NoteChildColor(temp.children, DEL_FORCECOLOR);
+                        SetChildNodeColor(temp.children, DEL_FORECOLOR);
                     }
                 }
             }
@@ -239,8 +239,8 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                     TreeNode temp = childRight.FirstOrDefault(f => f.id.Equals(id));
                     if (temp != null)
                     {
-                        temp.Forecolor = ADD_FORCECOLOR;
-                        NoteChildColor(temp.children, ADD_FORCECOLOR);
+                        temp.Forecolor = ADD_FORECOLOR;
+                        SetChildNodeColor(temp.children, ADD_FORECOLOR);
                     }
                 }
             }
@@ -255,14 +255,12 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                     //id一样而value不一样的标记差异，有子节点的递归对比，完全一样的移除
                     if (tempLeft.id.Equals(tempRight.id) && !tempLeft.text.Equals(tempRight.text))
                     {
-                        tempLeft.Forecolor = DIFF_FORCECOLOR;
-                        tempRight.Forecolor = DIFF_FORCECOLOR;
+                        tempLeft.Forecolor = DIFF_FORECOLOR;
+                        tempRight.Forecolor = DIFF_FORECOLOR;
                     }
                     else if (tempLeft.id.Equals(tempRight.id) && (tempLeft.children != null || tempRight.children != null))
                     {
-                        List<TreeNode> childLeftTemp = tempLeft.children;
-                        List<TreeNode> childRightTemp = tempRight.children;
-                        AnalysisTreeDiff(childLeftTemp, childRightTemp, tempLeft.id);
+                        AnalysisTreeDiff(tempLeft.children, tempRight.children, tempLeft.id);
                     }
                     else if (tempLeft.id.Equals(tempRight.id) && tempLeft.text.Equals(tempRight.text))
                     {
@@ -378,11 +376,11 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             leftTreeSource = CompareTreeUtil.GetDataTree(info, leftValue, "0", "", "");
         }
 
-        private void BindRight(DataRow righttObj)
+        private void BindRight(DataRow rightObj)
         {
-            this.Model.SetValue("FUserIdRight", righttObj["FCREATEID"]);
-            this.Model.SetValue("FDatetimeRight", righttObj["FCREATEDATE"]);
-            JObject rightValue = JsonConvert.DeserializeObject(righttObj["FData"].ToString()) as JObject;
+            this.Model.SetValue("FUserIdRight", rightObj["FCREATEID"]);
+            this.Model.SetValue("FDatetimeRight", rightObj["FCREATEDATE"]);
+            JObject rightValue = JsonConvert.DeserializeObject(rightObj["FData"].ToString()) as JObject;
             rightTreeSource = CompareTreeUtil.GetDataTree(info, rightValue, "0", "", "");
         }
     }
