@@ -83,20 +83,20 @@ namespace Kingdee.BOS.Apm.Business.DataLog
 
 					// The parent row is looked up under its entry key joined with parentId, the
 					// same form GetEntityData writes.
-					var ppKey = string.Format("{0}_{1}", parentEntryEntity.Key, parentId);
-					if (dicEntityIdData.ContainsKey(ppKey))
+					var parentKey = string.Format("{0}_{1}", parentEntryEntity.Key, parentId);
+					if (dicEntityIdData.ContainsKey(parentKey))
 					{
-						var parentEntity = dicEntityIdData[ppKey];
+						var parentEntity = dicEntityIdData[parentKey];
 
 						var parentInfo = GetEntitySeqInfo(parentId, parentEntryEntity);
 
 						// 获取子单据体数据
 						GetEntityData(parentEntity, subEntryEntity);
 
-						var inf2 = GetEntitySeqInfo(entityId, subEntryEntity);
+						var subInfo = GetEntitySeqInfo(entityId, subEntryEntity);
 
 						// Gives "parent.sub", e.g. "Entry(seq 2).SubEntry(seq 1)".
-						return string.Format("{0}.{1}", parentInfo, inf2);
+						return string.Format("{0}.{1}", parentInfo, subInfo);
 					}
 				}
 			}

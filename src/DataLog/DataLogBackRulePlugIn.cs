@@ -42,28 +42,28 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             string value = UserParamterServiceHelper.Load(base.Context, this.DataLogBackRuleUserKey, FormConst.AdministratorID, "");
             if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(value))
             {
-                JSONObject jSONObject = KDObjectConverter.DeserializeObject<JSONObject>(value);
-                if (jSONObject != null)
+                JSONObject jsonObject = KDObjectConverter.DeserializeObject<JSONObject>(value);
+                if (jsonObject != null)
                 {
                     // Each key is read only when present, so older saved JSON missing a key keeps
                     // the BackupRuleSetting default for that field.
-                    if (jSONObject.ContainsKey("EnableBackToTable"))
+                    if (jsonObject.ContainsKey("EnableBackToTable"))
                     {
                         // A null value counts as false; a value other than "True" or "False" makes
                         // bool.Parse throw.
-                        this.Setting.EnableBackToTable = (jSONObject["EnableBackToTable"] != null && bool.Parse(jSONObject["EnableBackToTable"].ToString()));
+                        this.Setting.EnableBackToTable = (jsonObject["EnableBackToTable"] != null && bool.Parse(jsonObject["EnableBackToTable"].ToString()));
                     }
-                    if (jSONObject.ContainsKey("BackToTableType"))
+                    if (jsonObject.ContainsKey("BackToTableType"))
                     {
-                        this.Setting.BackToTableType = Convert.ToInt32(jSONObject["BackToTableType"]);
+                        this.Setting.BackToTableType = Convert.ToInt32(jsonObject["BackToTableType"]);
                     }
-                    if (jSONObject.ContainsKey("BackWhenExceedCount"))
+                    if (jsonObject.ContainsKey("BackWhenExceedCount"))
                     {
-                        this.Setting.BackWhenExceedCount = Convert.ToInt32(jSONObject["BackWhenExceedCount"]);
+                        this.Setting.BackWhenExceedCount = Convert.ToInt32(jsonObject["BackWhenExceedCount"]);
                     }
-                    if (jSONObject.ContainsKey("BackWhenExceedDays"))
+                    if (jsonObject.ContainsKey("BackWhenExceedDays"))
                     {
-                        this.Setting.BackWhenExceedDays = Convert.ToInt32(jSONObject["BackWhenExceedDays"]);
+                        this.Setting.BackWhenExceedDays = Convert.ToInt32(jsonObject["BackWhenExceedDays"]);
                     }
                 }
             }
@@ -100,8 +100,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
         }
         public override void ButtonClick(ButtonClickEventArgs e)
         {
-            string key;
-            switch (key = e.Key)
+            switch (e.Key)
             {
                 case "FOK":
                     {
@@ -111,14 +110,14 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                         this.Setting.BackToTableType = Convert.ToInt32(View.Model.GetValue("FBackToTableType"));
                         this.Setting.BackWhenExceedCount = Convert.ToInt32(View.Model.GetValue("FBackWhenExceedCount"));
                         this.Setting.BackWhenExceedDays = Convert.ToInt32(View.Model.GetValue("FBackWhenExceedDays"));
-                        JSONObject jSONObject = new JSONObject();
-                        jSONObject["EnableBackToTable"] = this.Setting.EnableBackToTable;
-                        jSONObject["BackToTableType"] = this.Setting.BackToTableType;
-                        jSONObject["BackWhenExceedCount"] = this.Setting.BackWhenExceedCount;
-                        jSONObject["BackWhenExceedDays"] = this.Setting.BackWhenExceedDays;
+                        JSONObject jsonObject = new JSONObject();
+                        jsonObject["EnableBackToTable"] = this.Setting.EnableBackToTable;
+                        jsonObject["BackToTableType"] = this.Setting.BackToTableType;
+                        jsonObject["BackWhenExceedCount"] = this.Setting.BackWhenExceedCount;
+                        jsonObject["BackWhenExceedDays"] = this.Setting.BackWhenExceedDays;
                         // The whole rule is written again as one JSON object, replacing the stored
                         // value, with the same four keys that OnInitialize reads.
-                        UserParamterServiceHelper.Save(this.Context, this.DataLogBackRuleUserKey, FormConst.AdministratorID, jSONObject.ToJSONString(), "", true);
+                        UserParamterServiceHelper.Save(this.Context, this.DataLogBackRuleUserKey, FormConst.AdministratorID, jsonObject.ToJSONString(), "", true);
                         View.Model.WriteLog(new LogObject
                         {
                             Description = ResManager.LoadKDString("保存业务数据日志规则成功，已经设置为日志归档。", "00220507030032609", SubSystemType.BASE),

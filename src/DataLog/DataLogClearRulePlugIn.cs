@@ -224,7 +224,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
 		/// <summary>
 		/// Only a web server target needs a path; file server backup saves any path text unchecked.
 		/// </summary>
-		private bool Valiate()
+		private bool Validate()
 		{
 			if (setting.BackToWebServer)
 			{
@@ -260,7 +260,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
 						setting.LogCleanDay = Convert.ToInt32(View.Model.GetValue("FLogCleanDay"));
 
 						// 做校验
-						if (!Valiate()) return;
+						if (!Validate()) return;
 
 						JSONObject param = new JSONObject();
 						param["Enabled"] = setting.EnableFileBack;

@@ -86,7 +86,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
 
         private void DownLoadFromFileServer(string fileId)
         {
-            JSONArray respon = new JSONArray();
+            JSONArray response = new JSONArray();
             JSONObject obj = new JSONObject();
             
             // Uses the outer network address so the link built below works from the user's
@@ -96,8 +96,8 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             // The URL is encoded because it travels as a parameter of the client action.
             obj.Put("url", HttpUtility.UrlEncode(fsURL));
             obj.Put("title", ResManager.LoadKDString("文件下载", "0151515155395000021744", SubSystemType.BOS));
-            respon.Add(obj);
-            View.AddAction("openUrlWindow", respon);
+            response.Add(obj);
+            View.AddAction("openUrlWindow", response);
         }
 
         public override void FormatCellValue(FormatCellValueArgs args)
