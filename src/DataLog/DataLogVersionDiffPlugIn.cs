@@ -116,8 +116,8 @@ namespace Kingdee.BOS.Apm.Business.DataLog
         private void SetDynamicCaption()
         {
             var entryGrid = this.View.GetControl<EntryGrid>("FEntity");
-            var entityApperance = this.View.LayoutInfo.GetAppearance("FEntity") as EntityAppearance;
-            if (entityApperance == null)
+            var entityAppearance = this.View.LayoutInfo.GetAppearance("FEntity") as EntityAppearance;
+            if (entityAppearance == null)
             {
                 return;
             }
@@ -126,7 +126,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             {
                 // Visibility is changed on a copy, so the appearance held by the view's layout
                 // stays as it was loaded.
-                var appearanceCopy = ObjectUtils.CreateCopy(entityApperance) as EntityAppearance;
+                var appearanceCopy = ObjectUtils.CreateCopy(entityAppearance) as EntityAppearance;
                 if (appearanceCopy == null)
                 {
                     return;
@@ -147,7 +147,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             else
             {
                 entryGrid.Enabled = false;
-                entryGrid.CreateDyanmicList(entityApperance);
+                entryGrid.CreateDyanmicList(entityAppearance);
             }
         }
 
@@ -431,7 +431,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                             isNotEmpty = true;
                         }
 
-                        var diffMdoel = new DataLogDiffDetails()
+                        var diffModel = new DataLogDiffDetails()
                         {
                             Key = reader.GetValue<string>("FFIELDKEY"),
                             EntityId = reader.GetValue<string>("FENTITYID"),
@@ -447,7 +447,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                             BatchId = reader.GetValue<long>("FBATCHID"),
                         };
 
-                        dataModel.DiffDetails.Add(diffMdoel);
+                        dataModel.DiffDetails.Add(diffModel);
                     }
                 }
             }
@@ -552,7 +552,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                 models.Add(dynamicObj);
 
                 // 显示常驻展示出来
-                JSONArray jo_0 = new JSONArray
+                JSONArray rowData = new JSONArray
                 {
                     models.Count,
                     models.Count
@@ -569,7 +569,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                 }
 
                 Model.SetValue("FFIELDKEY", fieldName, models.Count - 1);
-                jo_0.Add(fieldName);
+                rowData.Add(fieldName);
 
                 //明细行的差异信息
                 string rowInfoDesc = diffUtil.GetEntityRowInfo(
@@ -581,12 +581,12 @@ namespace Kingdee.BOS.Apm.Business.DataLog
 
                 // The cell order here must match the grid's column order: field, old value, new
                 // value, row info, operate type, entity operate type.
-                jo_0.Add(ConvertLocaleValue(diff.OldValue));
-                jo_0.Add(ConvertLocaleValue(diff.Value));
-                jo_0.Add(rowInfoDesc);
+                rowData.Add(ConvertLocaleValue(diff.OldValue));
+                rowData.Add(ConvertLocaleValue(diff.Value));
+                rowData.Add(rowInfoDesc);
 
-                jo_0.Add(diff.OpeateType);
-                jo_0.Add(diff.EntityOpeateType);
+                rowData.Add(diff.OpeateType);
+                rowData.Add(diff.EntityOpeateType);
 
                 // The extra cells are added only in show-all mode, which is when SetDynamicCaption
                 // makes the extra columns visible. Their order must follow those columns.
@@ -596,23 +596,23 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                     // the name.
                     if (dicUsers != null && dicUsers.ContainsKey(diff.OpeateUser))
                     {
-                        jo_0.Add(dicUsers[diff.OpeateUser]["Name"].ToString());
+                        rowData.Add(dicUsers[diff.OpeateUser]["Name"].ToString());
                     }
                     else
                     {
-                        jo_0.Add(diff.OpeateUser);
+                        rowData.Add(diff.OpeateUser);
                     }
-                    jo_0.Add(diff.OperateDate);
-                    jo_0.Add(diff.OldValueId);
-                    jo_0.Add(diff.ValueId);
-                    jo_0.Add(diff.EntityId);
+                    rowData.Add(diff.OperateDate);
+                    rowData.Add(diff.OldValueId);
+                    rowData.Add(diff.ValueId);
+                    rowData.Add(diff.EntityId);
 
-                    jo_0.Add(dataLogModel.BillNo);
-                    jo_0.Add(dataLogModel.DataId);
-                    jo_0.Add(dataLogModel.BatchId);
+                    rowData.Add(dataLogModel.BillNo);
+                    rowData.Add(dataLogModel.DataId);
+                    rowData.Add(dataLogModel.BatchId);
                 }
 
-                ja.Add(jo_0);
+                ja.Add(rowData);
             }
 
             // Paging is off, so every row is sent in one payload.

@@ -102,13 +102,13 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                 string fkey = args.Value.ToString();
                 if (ObjectUtils.IsNullOrEmptyOrWhiteSpace(fkey)) return;
                 Field field = info.GetField(fkey);
-                Appearance appe = layoutInfo.GetAppearance(fkey);
-                string szfild = string.Empty;
-                if (appe != null)
-                    szfild = appe.Caption;
+                Appearance appearance = layoutInfo.GetAppearance(fkey);
+                string caption = string.Empty;
+                if (appearance != null)
+                    caption = appearance.Caption;
                 // A key that the form does not know is shown as it is. A known field with no
                 // layout appearance shows as "EntityName." with an empty caption.
-                args.FormateValue = (field == null) ? fkey : string.Format("{0}.{1}", field.Entity.Name, szfild);
+                args.FormateValue = (field == null) ? fkey : string.Format("{0}.{1}", field.Entity.Name, caption);
             }
             else if (StringUtils.EqualsIgnoreCase(args.Header.Key, "FDISPVAL")
                  || StringUtils.EqualsIgnoreCase(args.Header.Key, "FOLDDISPVAL"))
@@ -123,10 +123,10 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                     {
                         try
                         {
-                            LocaleValue json = JsonConvert.DeserializeObject<LocaleValue>(strVal);
-                            if (json != null)
+                            LocaleValue localeValue = JsonConvert.DeserializeObject<LocaleValue>(strVal);
+                            if (localeValue != null)
                             {
-                                args.FormateValue = json.ToString();
+                                args.FormateValue = localeValue.ToString();
                             }
                         }
                         catch { args.FormateValue = strVal; }

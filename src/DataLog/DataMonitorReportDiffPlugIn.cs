@@ -90,11 +90,11 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                 if (metadata == null)
                     return;
                 this.info = metadata.BusinessInfo;
-                string integerKeyPreviewMessage = string.Empty;
+                string validMsg = string.Empty;
                 // 校验整数字段是否设置准核
-                if (!MonitorSetHelper.FieldCountValidate(this.Context, metadata, out integerKeyPreviewMessage))
+                if (!MonitorSetHelper.FieldCountValidate(this.Context, metadata, out validMsg))
                 {
-                    this.View.ShowMessage(integerKeyPreviewMessage, MessageBoxType.Advise);
+                    this.View.ShowMessage(validMsg, MessageBoxType.Advise);
                 }
             }
         }
@@ -110,11 +110,11 @@ namespace Kingdee.BOS.Apm.Business.DataLog
         /// <returns></returns>
         public override List<TreeNode> GetTreeViewData(TreeNodeArgs e)
         {
-            List<TreeNode> re = new List<TreeNode>();
-            ISysReportModel m = this.Model as ISysReportModel;
-            if (m == null)
+            List<TreeNode> treeNodes = new List<TreeNode>();
+            ISysReportModel reportModel = this.Model as ISysReportModel;
+            if (reportModel == null)
             {
-                return re;
+                return treeNodes;
             }
             DynamicObject customFilter = this.SysReportModel.FilterParameter.CustomFilter;
             if (!customFilter.Contains("QkObjectType"))
@@ -130,20 +130,20 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                 // already known to be non-blank.
                 if (string.IsNullOrWhiteSpace(this.billViewFormId))
                 {
-                    return re;
+                    return treeNodes;
                 }
                 FormMetadata metadata = MetaDataServiceHelper.Load(this.Context, billViewFormId, true) as FormMetadata;
                 if (metadata == null)
                 {
-                    return re;
+                    return treeNodes;
                 }
-                re.Add(new TreeNode
+                treeNodes.Add(new TreeNode
                 {
                     children = null,
                     id = metadata.BusinessInfo.GetForm().Id,
                     text = metadata.BusinessInfo.GetForm().Name
                 });
-                return re;
+                return treeNodes;
             }
 
             // When the filter has no objects and there is no form id, the user gets the same
@@ -169,18 +169,18 @@ namespace Kingdee.BOS.Apm.Business.DataLog
 
                     text = baseObject["Name"].ToString()
                 };
-                re.Add(node);
+                treeNodes.Add(node);
             }
             // This is reached only when rows exist but none resolved to a usable object.
-            if (re.Count == 0)
+            if (treeNodes.Count == 0)
             {
                 throw new KDException("", ResManager.LoadKDString("请输入监控业务对象进行查询", "00220506030032034", SubSystemType.APM));
             }
             // The first listed object becomes the current form id, so toolbar actions such as
             // archive query work against it until a node click or a new query changes it. This
             // method throws rather than returning an empty list when no usable object is selected.
-            this.billViewFormId = re.First().id;
-            return re;
+            this.billViewFormId = treeNodes.First().id;
+            return treeNodes;
         }
 
 
@@ -199,11 +199,11 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             {
                 return;
             }
-            string integerKeyPreviewMessage = string.Empty;
+            string validMsg = string.Empty;
             // 校验整数字段是否设置准核
-            if (!MonitorSetHelper.FieldCountValidate(this.Context, metadata, out integerKeyPreviewMessage))
+            if (!MonitorSetHelper.FieldCountValidate(this.Context, metadata, out validMsg))
             {
-                this.View.ShowMessage(integerKeyPreviewMessage, MessageBoxType.Advise);
+                this.View.ShowMessage(validMsg, MessageBoxType.Advise);
             }
         }
 
@@ -215,7 +215,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
         /// <returns></returns>
         private bool IsEnabledClearData()
         {
-            bool eanbled = false;
+            bool enabled = false;
             string sStatus = UserParamterServiceHelper.Load(this.Context, "BOS_APMDataLogClearRuleUserKey", FormConst.AdministratorID, "");
             if (!ObjectUtils.IsNullOrEmptyOrWhiteSpace(sStatus))
             {
@@ -224,14 +224,14 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                 {
                     // A null flag means disabled. A value that is not a boolean makes bool.Parse
                     // throw.
-                    eanbled = jsonObj["Enabled"] != null && bool.Parse(jsonObj["Enabled"].ToString());
+                    enabled = jsonObj["Enabled"] != null && bool.Parse(jsonObj["Enabled"].ToString());
                 }
             }
             else
             {
                 return false;
             }
-            return eanbled;
+            return enabled;
         }
         /// <summary>
         /// 是否开启归档
@@ -239,7 +239,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
         /// <returns></returns>
         private bool IsEnabledBackData()
         {
-            bool eanbled = false;
+            bool enabled = false;
             // This reads the administrator's stored parameter, so the setting is shared by all
             // users rather than kept per user.
             string sStatus = UserParamterServiceHelper.Load(this.Context, "BOS_APMDataLogBackRuleUserKey", FormConst.AdministratorID, "");
@@ -248,7 +248,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                 var jsonObj = KDObjectConverter.DeserializeObject<JSONObject>(sStatus);
                 if (jsonObj != null && jsonObj.ContainsKey("EnableBackToTable"))
                 {
-                    eanbled = jsonObj["EnableBackToTable"] != null && bool.Parse(jsonObj["EnableBackToTable"].ToString());
+                    enabled = jsonObj["EnableBackToTable"] != null && bool.Parse(jsonObj["EnableBackToTable"].ToString());
                 }
             }
             else
@@ -258,7 +258,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                 // IsEnabledClearData, which treats an unsaved rule as disabled.
                 return true;
             }
-            return eanbled;
+            return enabled;
         }
 
         /// <summary>
@@ -678,7 +678,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                 if (args.Value != null && this.info != null && this.info.GetForm().ElementType == 220
                     && !ObjectUtils.IsNullOrEmptyOrWhiteSpace(args.Value))
                 {
-                    FormateParaCell(args);
+                    FormatParaCell(args);
                 }
             }
         }
@@ -687,7 +687,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
         /// 格式化带超链接的本地参数指引单
         /// </summary>
         /// <param name="args"></param>
-        private void FormateParaCell(FormatCellValueArgs args)
+        private void FormatParaCell(FormatCellValueArgs args)
         {
             var parameterNo = args.Value == null ? string.Empty : args.Value.ToString();
             // The two dictionaries are kept for the life of the plug-in and passed on every cell.

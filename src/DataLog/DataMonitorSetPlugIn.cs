@@ -679,10 +679,10 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             }
 
             #region 全量
-            var tb1 = $"T_APM_A{tableNameList[0]}"; //T_APM_A
-            var tb2 = $"T_APM_B{tableNameList[0]}";//FDIF
+            var wholeTableName = $"T_APM_A{tableNameList[0]}";
+            var diffTableName = $"T_APM_B{tableNameList[0]}";
             var sql1 = $@"
-                CREATE TABLE {tb1}( 
+                CREATE TABLE {wholeTableName}( 
                 FID BIGINT NOT NULL, 
                 FFORMID VARCHAR(40),
                 FOBJID VARCHAR(40),
@@ -697,19 +697,19 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             // Substring(6) drops the leading "T_APM_" (six characters), so the key and index names
             // carry only the letter and the sequence string. With a sequence string s, table
             // T_APM_A + s gets key PK_A + s.
-            batchSql.Add($"EXEC P_ALTERPK 'PK_{tb1.Substring(6)}', '{tb1}', 'FID', '1'");
-            var idx = $"IDX_{tb1.Substring(6)}";
+            batchSql.Add($"EXEC P_ALTERPK 'PK_{wholeTableName.Substring(6)}', '{wholeTableName}', 'FID', '1'");
+            var idx = $"IDX_{wholeTableName.Substring(6)}";
             batchSql.Add($@"IF NOT EXISTS (SELECT 1 FROM KSQL_INDEXES WHERE KSQL_INDNAME = '{idx}') 
-                    CREATE INDEX {idx} ON {tb1} ( FBILLNO )");
-            idx = $"IDX_{tb1.Substring(6)}Id";
+                    CREATE INDEX {idx} ON {wholeTableName} ( FBILLNO )");
+            idx = $"IDX_{wholeTableName.Substring(6)}Id";
             batchSql.Add($@"IF NOT EXISTS (SELECT 1 FROM KSQL_INDEXES WHERE KSQL_INDNAME = '{idx}') 
-                    CREATE INDEX {idx} ON {tb1} ( FOBJID )");
+                    CREATE INDEX {idx} ON {wholeTableName} ( FOBJID )");
 
             #endregion
 
             #region 差异
             var sql2 = $@"
-                CREATE TABLE {tb2}( 
+                CREATE TABLE {diffTableName}( 
                 FID BIGINT NOT NULL,
                 FBATCHID BIGINT NOT NULL,
                 FOBJID VARCHAR(40),
@@ -726,23 +726,23 @@ namespace Kingdee.BOS.Apm.Business.DataLog
                 FCREATEID INT,
                 FCREATEDATE DATETIME DEFAULT GETDATE())";
             batchSql.Add(sql2);
-            var tbc = tb2.Substring(6);
-            batchSql.Add($"EXEC P_ALTERPK 'PK_{tbc}', '{tb2}', 'FID', '1'");
-            idx = $"IDX_{tbc}";
+            var diffTableSuffix = diffTableName.Substring(6);
+            batchSql.Add($"EXEC P_ALTERPK 'PK_{diffTableSuffix}', '{diffTableName}', 'FID', '1'");
+            idx = $"IDX_{diffTableSuffix}";
             batchSql.Add($@"IF NOT EXISTS (SELECT 1 FROM KSQL_INDEXES WHERE KSQL_INDNAME = '{idx}') 
-                    CREATE INDEX {idx} ON {tb2} ( FOBJID )");
-            idx = $"IDX_{tbc}GRP";
+                    CREATE INDEX {idx} ON {diffTableName} ( FOBJID )");
+            idx = $"IDX_{diffTableSuffix}GRP";
             batchSql.Add($@"IF NOT EXISTS (SELECT 1 FROM KSQL_INDEXES WHERE KSQL_INDNAME = '{idx}') 
-                    CREATE INDEX {idx} ON {tb2} ( FFIELDKEY,FDISPVAL )");
-            idx = $"IDX_{tbc}BID";
+                    CREATE INDEX {idx} ON {diffTableName} ( FFIELDKEY,FDISPVAL )");
+            idx = $"IDX_{diffTableSuffix}BID";
             batchSql.Add($@"IF NOT EXISTS (SELECT 1 FROM KSQL_INDEXES WHERE KSQL_INDNAME = '{idx}') 
-                    CREATE INDEX {idx} ON {tb2} ( FBATCHID )");
-            idx = $"IDX_{tbc}KEY";
+                    CREATE INDEX {idx} ON {diffTableName} ( FBATCHID )");
+            idx = $"IDX_{diffTableSuffix}KEY";
             batchSql.Add($@"IF NOT EXISTS (SELECT 1 FROM KSQL_INDEXES WHERE KSQL_INDNAME = '{idx}') 
-                    CREATE INDEX {idx} ON {tb2} ( FFIELDKEY )");
-            idx = $"IDX_{tbc}EID";
+                    CREATE INDEX {idx} ON {diffTableName} ( FFIELDKEY )");
+            idx = $"IDX_{diffTableSuffix}EID";
             batchSql.Add($@"IF NOT EXISTS (SELECT 1 FROM KSQL_INDEXES WHERE KSQL_INDNAME = '{idx}') 
-                    CREATE INDEX {idx} ON {tb2} ( FENTITYID )");
+                    CREATE INDEX {idx} ON {diffTableName} ( FENTITYID )");
             #endregion
 
             // Quotes are doubled here because the form id is spliced into the INSERT text, not
@@ -751,7 +751,7 @@ namespace Kingdee.BOS.Apm.Business.DataLog
             var safeFormId = (formId ?? string.Empty).Replace("'", "''");
             // The map row is the last statement in the batch. If a CREATE earlier in the batch
             // fails, the map row is not written, and the next save runs SetDataMonitor again.
-            batchSql.Add($"INSERT INTO T_APM_DATAMONITORMAP(FFORMID,FWHOLETABLENAME,FDIFFTABLENAME)VALUES('{safeFormId}','{tb1}','{tb2}')");
+            batchSql.Add($"INSERT INTO T_APM_DATAMONITORMAP(FFORMID,FWHOLETABLENAME,FDIFFTABLENAME)VALUES('{safeFormId}','{wholeTableName}','{diffTableName}')");
             return batchSql;
         }
 
